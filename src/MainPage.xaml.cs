@@ -428,7 +428,7 @@ namespace SuperTowerDefense
                     default:
                         int gridX = ((int)(p.X / 32)) + 1;
                         int gridY = ((int)(p.Y / 32)) + 1;
-                        if ((_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Free || _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Object))
+                        if ((_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Empty || _level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Object))
                         {
                             newUnit = CreateUnit(_toBuild);
                             newUnit.x = _toPlaceMarker.Margin.Left;
@@ -517,7 +517,7 @@ namespace SuperTowerDefense
                 {
                     GameUnit unit = (GameUnit)c.Content;
                     // If player attempts to build over a human, don't enable the unit
-                    if (unit.MovementType == MovementType.Human)
+                    if (unit.MovementType == GameUnitMovementType.Static)
                     {
                         over = true;
                         if (_toPlace != null)
@@ -545,7 +545,7 @@ namespace SuperTowerDefense
                         }
                         else _toPlaceMarker.Visibility = Visibility.Visible;
 
-                        if (_level.LocalPlayer.Money >= _toBuild.Cost && (_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Free) && (c.Type == GridElement.Free || c.Type == GridElement.Object)) b = true;
+                        if (_level.LocalPlayer.Money >= _toBuild.Cost && (_level.PathFindingMap.Get(gridX, gridY).Type == GridElement.Empty) && (c.Type == GridElement.Empty || c.Type == GridElement.Object)) b = true;
                         else b = false;
 
                         if (_toBuild.Type == GameUnitType.Bomb || _toBuild.Type == GameUnitType.EMP || _toBuild.Type == GameUnitType.Nuke)

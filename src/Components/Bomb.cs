@@ -54,7 +54,7 @@ namespace SuperTowerDefense.Components
             UpdateFrame();
             Move();
 
-            if (this.PlayState == PlayState.Completed)
+            if (this.PlayState == PlayState.Stopped)
             {
                 Delete();
             }

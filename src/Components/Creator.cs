@@ -4,10 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Resources;
 using Liquid;
-using Liquid.Provider.Client;
-using Liquid.Repository;
-using Liquid.Wizard;
-using SuperTowerDefense.Assets;
 using System.Windows.Media.Animation;
 
 namespace SuperTowerDefense.Components {

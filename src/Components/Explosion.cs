@@ -29,9 +29,9 @@ namespace SuperTowerDefense.Components
         public override void Update()
         {
             base.Update();
-            // The explosion deletes itself once playback has switched to backward, so the
-            // animation plays only once, forward.
-            if (PlayState == PlayState.Backward)
+            // The explosion deletes itself once its one-shot animation has stopped on the last
+            // frame, so the animation plays only once, forward.
+            if (PlayState == PlayState.Stopped)
             {
                 Delete();
             }

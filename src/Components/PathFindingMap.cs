@@ -375,7 +375,7 @@ namespace SuperTowerDefense.Components
 
                 // Out-of-range coordinates come back as Object cells, so they are rejected here
                 // rather than throwing.
-                if (Get(cx, cy).Type == GridElement.Open)
+                if (Get(cx, cy).Type == GridElement.Empty)
                 {
                     resultX = cx;
                     resultY = cy;
@@ -567,11 +567,11 @@ namespace SuperTowerDefense.Components
             // make the mapper automatically detect off cells
             if (x >= 1 && x < Width - 1 && y >= 1 && y < Height - 1)
             {
-                if (Grid[x, y - 1].Type != GridElement.Open) results.Add(Grid[x, y - 1]);
-                if (Grid[x - 1, y].Type != GridElement.Open) results.Add(Grid[x - 1, y]);
-                if (Grid[x, y].Type != GridElement.Open) results.Add(Grid[x, y]);
-                if (Grid[x + 1, y].Type != GridElement.Open) results.Add(Grid[x + 1, y]);
-                if (Grid[x, y + 1].Type != GridElement.Open) results.Add(Grid[x, y + 1]);
+                if (Grid[x, y - 1].Type != GridElement.Empty) results.Add(Grid[x, y - 1]);
+                if (Grid[x - 1, y].Type != GridElement.Empty) results.Add(Grid[x - 1, y]);
+                if (Grid[x, y].Type != GridElement.Empty) results.Add(Grid[x, y]);
+                if (Grid[x + 1, y].Type != GridElement.Empty) results.Add(Grid[x + 1, y]);
+                if (Grid[x, y + 1].Type != GridElement.Empty) results.Add(Grid[x, y + 1]);
             }
             else
             {
@@ -596,17 +596,17 @@ namespace SuperTowerDefense.Components
             // make the mapper automatically detect off cells
             if (x >= 1 && x < Width - 1 && y >= 1 && y < Height - 1 && radius == 1)
             {
-                if (Grid[x - 1, y - 1].Type != GridElement.Open) results.Add(Grid[x - 1, y - 1]);
-                if (Grid[x, y - 1].Type != GridElement.Open) results.Add(Grid[x, y - 1]);
-                if (Grid[x + 1, y - 1].Type != GridElement.Open) results.Add(Grid[x + 1, y - 1]);
+                if (Grid[x - 1, y - 1].Type != GridElement.Empty) results.Add(Grid[x - 1, y - 1]);
+                if (Grid[x, y - 1].Type != GridElement.Empty) results.Add(Grid[x, y - 1]);
+                if (Grid[x + 1, y - 1].Type != GridElement.Empty) results.Add(Grid[x + 1, y - 1]);
 
-                if (Grid[x - 1, y].Type != GridElement.Open) results.Add(Grid[x - 1, y]);
-                if (Grid[x, y].Type != GridElement.Open) results.Add(Grid[x, y]);
-                if (Grid[x + 1, y].Type != GridElement.Open) results.Add(Grid[x + 1, y]);
+                if (Grid[x - 1, y].Type != GridElement.Empty) results.Add(Grid[x - 1, y]);
+                if (Grid[x, y].Type != GridElement.Empty) results.Add(Grid[x, y]);
+                if (Grid[x + 1, y].Type != GridElement.Empty) results.Add(Grid[x + 1, y]);
 
-                if (Grid[x - 1, y + 1].Type != GridElement.Open) results.Add(Grid[x - 1, y + 1]);
-                if (Grid[x, y + 1].Type != GridElement.Open) results.Add(Grid[x, y + 1]);
-                if (Grid[x + 1, y + 1].Type != GridElement.Open) results.Add(Grid[x + 1, y + 1]);
+                if (Grid[x - 1, y + 1].Type != GridElement.Empty) results.Add(Grid[x - 1, y + 1]);
+                if (Grid[x, y + 1].Type != GridElement.Empty) results.Add(Grid[x, y + 1]);
+                if (Grid[x + 1, y + 1].Type != GridElement.Empty) results.Add(Grid[x + 1, y + 1]);
             }
             else
             {
@@ -621,7 +621,7 @@ namespace SuperTowerDefense.Components
                     {
                         if (i >= 0 && i < _width && j >= 0 && j < _height)
                         {
-                            if (Grid[i, j].Type != GridElement.Open) results.Add(Grid[i, j]);
+                            if (Grid[i, j].Type != GridElement.Empty) results.Add(Grid[i, j]);
                         }
                     }
                 }
