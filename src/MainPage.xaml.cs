@@ -364,6 +364,7 @@ namespace SuperTowerDefense
             Common.PlayClickSound();
 
             startGameDialog.GetButton("ok").IsEnabled = true;
+            InitPreviewMap();
             startGameDialog.ShowAsModal();
         }
 
@@ -932,7 +933,7 @@ namespace SuperTowerDefense
                         double roundedReload = (double)_toBuild.Reload / 30.0;
                         ElementUnitName.Text = _toBuild.DisplayName;
                         ElementTargets.Text = _toBuild.Targets.ToString();
-                        ElementDamage.Text = (_toBuild.Damage * 100).ToString();
+                        ElementDamage.Text = (_toBuild.Damage * 100).ToString("G15");
                         ElementRange.Text = _toBuild.Range.ToString();
                         ElementReload.Text = Math.Round(roundedReload, 2).ToString() + "s";
                         ElementCost.Text = "$" + _toBuild.Cost.ToString();

@@ -14,6 +14,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Liquid;
@@ -133,10 +134,11 @@ namespace Host
             opacity *= element.Opacity;
             if (element.Visibility != Visibility.Visible || opacity <= 0.001) return;
             string name = element.XName, faded = opacity < 0.999 ? " (opacity " + Format(opacity) + ")" : "";
+            if (element.Effect is BlurEffect) _output.WriteLine((name ?? element.GetType().Name) + " blurred");
             switch (element)
             {
                 case GameUnit unit:
-                    _output.WriteLine("unit " + (unit is Player ? unit.GetType().Name : unit.Type.ToString()) + " at " + Format(unit.x) + "," + Format(unit.y) + " hp " + Format(unit.HP) + faded);
+                    _output.WriteLine("unit " + (unit is Player ? unit.GetType().Name : unit.Type.ToString()) + At(unit) + " hp " + Format(unit.HP) + faded);
                     return;
                 case ButtonBase button:
                     string text = button.Content as string ?? string.Join(" ", Descendants(button).OfType<TextBlock>().Where(t => t.Visibility == Visibility.Visible).Select(t => t.Text));
@@ -154,14 +156,19 @@ namespace Host
                 case MediaElement media when name != null:
                     _output.WriteLine(name + ": " + (media.IsPlaying ? "playing" : "stopped"));
                     break;
-                case Shape shape when name != null:
-                    _output.WriteLine(name + (shape.Fill is SolidColorBrush fill ? " fill " + fill.Color : "") + faded);
+                case Shape shape when name != null || shape.Fill != null:
+                    _output.WriteLine((name ?? shape.GetType().Name + At(shape)) + (shape.Fill is SolidColorBrush fill ? " fill " + fill.Color : "") + faded);
                     break;
                 default:
                     if (name != null) _output.WriteLine(name + faded);
                     break;
             }
             foreach (UIElement child in element.VisualChildren.ToList()) Show(child, opacity);
+        }
+
+        private static string At(UIElement element)
+        {
+            return " at " + Format(element.Offset.X) + "," + Format(element.Offset.Y);
         }
 
         private static string Format(double value)

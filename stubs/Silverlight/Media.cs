@@ -15,12 +15,16 @@ namespace System.Windows.Media
 
     public class SolidColorBrush : Brush
     {
+        public SolidColorBrush()
+        {
+        }
+
         public SolidColorBrush(Color color)
         {
             Color = color;
         }
 
-        internal Color Color { get; }
+        public Color Color { get; set; }
     }
 
     public struct Color

@@ -99,7 +99,7 @@ namespace System.Windows
                 {
                     object value = Create(item);
                     if (property.CanWrite) property.SetValue(target, value);
-                    else if (property.GetValue(target) is ResourceDictionary resources) resources.Add((string)item.Attribute(Xaml + "Name"), value);
+                    else if (property.GetValue(target) is ResourceDictionary resources) resources.Add((string)item.Attribute(Xaml + "Key") ?? (string)item.Attribute(Xaml + "Name"), value);
                     else AddTo(property.GetValue(target), null, value);
                 }
             }
@@ -145,7 +145,11 @@ namespace System.Windows
                     for (int i = 0; i + 1 < numbers.Length; i += 2) points.Add(new Point(numbers[i], numbers[i + 1]));
                     return points;
                 case "Brush":
-                    return new SolidColorBrush((Color)typeof(Colors).GetProperty(value).GetValue(null));
+                    return new SolidColorBrush((Color)Convert(value, typeof(Color)));
+                case "Color":
+                    if (!value.StartsWith("#")) return typeof(Colors).GetProperty(value).GetValue(null);
+                    uint argb = uint.Parse(value.Substring(1), NumberStyles.HexNumber);
+                    return Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
                 case "Duration":
                     return (Duration)TimeSpan.Parse(value, CultureInfo.InvariantCulture);
                 case "GridLength":
