@@ -1,0 +1,160 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Xunit;
+
+namespace SuperTowerDefense.Tests
+{
+    public class LevelTests
+    {
+        private static readonly (string Name, int Cost)[] Items =
+        {
+            ("Machine Gun", 150), ("Cannon", 300), ("Missile Turret", 1100), ("Big Cannon", 1500), ("Laser Cannon", 950), ("Anti-Air Cannon", 550),
+            ("Plasma Cannon", 1700), ("Flame Thrower", 1900), ("Heavy Flakker", 1200), ("Bomb", 500), ("E.M.P", 500), ("Nuke", 1000),
+        };
+
+        /// <summary>The units on the map in the last show: type and top-left corner.</summary>
+        internal static List<(string Type, double X, double Y, double Hp)> Units(string screen)
+        {
+            return Regex.Matches(screen, @"^unit (\w+) at (-?[\d.]+),(-?[\d.]+) hp ([\d.]+)", RegexOptions.Multiline)
+                .Select(m => (m.Groups[1].Value, double.Parse(m.Groups[2].Value), double.Parse(m.Groups[3].Value), double.Parse(m.Groups[4].Value))).ToList();
+        }
+
+        [Fact]
+        public void EachMapLoadsThenShowsTheMapAndTheHud()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.Do("wait 300");
+                for (int n = 1; n <= 10; n++)
+                {
+                    int money = (int)XDocument.Load(Path.Combine(AppContext.BaseDirectory, "levels", n + ".xml")).Root.Attribute("StartMoney");
+                    game.StartMap(n);
+                    Assert.Contains("text: Loading, please wait...\nprogress: ", game.Show());
+
+                    string screen = game.Do("wait 200", "show");
+                    Assert.DoesNotContain("Loading", screen);
+                    Assert.Contains("ElementCredits: $" + money + "\nElementScore: 00000000", screen);
+                    Assert.Matches(@"ElementWaveFutureCountdown: \d+\.\d\ds\nElementWaveNo: 0\n", screen);
+                    foreach (var item in Items) Assert.Contains("text: " + item.Name + (item.Cost > money ? " (opacity 0.5)" : "") + "\n", screen);
+                    Assert.Equal(6, ((IEnumerable)game.Get("ElementWaveFuture.Children")).Cast<object>().Count());
+
+                    var home = Units(screen).Single(u => u.Type == "HumanPlayer");
+                    Assert.Contains("helpBubbleText: Welcome Commander, this is your base.", screen);
+                    double left = (double)game.Get("helpBubble.Margin.Left"), top = (double)game.Get("helpBubble.Margin.Top");
+                    Assert.Equal(n == 1 || n == 2 || n == 8 ? home.X - 316 : home.X + 50, left);
+                    Assert.Equal(home.Y + 2, top);
+                    Assert.InRange(left, 0, 670 - 320);
+
+                    game.Do("wait 500", "click ElementGameMenuButton", "click quitGame", "wait 1000");
+                }
+            }
+        }
+
+        [Fact]
+        public void WavesComeFromTheEntranceGroundUnitsAlongThePathAirUnitsStraight()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.StartMap(1);
+                string screen = game.Do("wait 300", "click ElementSendWaveButton", "wait 100", "show");
+                Assert.Contains("ElementWaveNo: 1\n", screen);
+                Assert.Contains(Units(screen), u => u.Type == "Bike1" && u.X < -30 && u.Y == 192);
+
+                // Map 1 has a wall in column 12, rows 5 to 8, between the entrance (0,7) and the base.
+                bool InWall(double x, double y) => x + 16 >= 352 && x + 16 < 384 && y + 16 >= 128 && y + 16 < 256;
+                List<(double X, double Y)> glider = new List<(double, double)>();
+                object firstIcon = ((IEnumerable)game.Get("ElementWaveFuture.Children")).Cast<object>().ElementAt(1);
+                Assert.Equal(0.0, Game.Get(firstIcon, "CanvasLeft"));
+                for (int frame = 0; frame < 3000 && !screen.Contains("REACHED"); frame++)
+                {
+                    if (frame % 100 == 0) game.Do("click ElementSendWaveButton");
+                    screen = game.Do("wait 34", "show");
+                    List<(string Type, double X, double Y, double Hp)> units = Units(screen);
+                    Assert.DoesNotContain(units, u => u.Type != "Glider" && InWall(u.X, u.Y));
+                    glider.AddRange(units.Where(u => u.Type == "Glider").Take(1).Select(u => (u.X, u.Y)));
+                }
+                Assert.Contains(glider, g => InWall(g.X, g.Y));
+                var (a, b, c) = (glider[5], glider[glider.Count / 2], glider[glider.Count - 5]);
+                Assert.Equal((b.Y - a.Y) / (b.X - a.X), (c.Y - a.Y) / (c.X - a.X), 2);
+                Assert.True(int.Parse(Regex.Match(screen, @"ElementWaveNo: (\d+)").Groups[1].Value) >= 4);
+                Assert.True((double)Game.Get(firstIcon, "CanvasLeft") < 0);
+            }
+        }
+
+        [Fact]
+        public void EnemiesAtTheBaseDamageItUntilTheGameIsOver()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.StartMap(1);
+                string screen = game.Do("wait 300", "show");
+                double health = 1;
+                while (Units(screen).Any(u => u.Type == "HumanPlayer"))
+                {
+                    double now = Units(screen).Single(u => u.Type == "HumanPlayer").Hp;
+                    Assert.True(now <= health);
+                    health = now;
+                    screen = game.Do("click ElementSendWaveButton", "wait 1000", "show");
+                }
+                Assert.True(health < 1);
+                Assert.DoesNotContain("REACHED", screen);
+                screen = game.Do("wait 5000", "show");
+                Assert.Contains("Level blurred", screen);
+                Assert.Matches(@"gameOver\ngameoverLogo\nyourWaveNo: YOU REACHED WAVE \d\nbutton gameoverButton: Continue", screen);
+            }
+        }
+
+        [Fact]
+        public void KillingTheLastWavesLastEnemyEndsTheGame()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.StartMap(1);
+                game.Do("wait 300");
+                game.SetMoney(100000);
+                game.Do("down ElementBuildItemsPanel/2 5 5");
+                foreach (var (column, row) in new[] { (8, 5), (8, 9), (11, 4), (11, 9), (14, 5), (14, 8), (4, 5) }) game.Click(column, row);
+                game.Do("down ElementBuildItemsPanel/4 5 5");
+                foreach (var (column, row) in new[] { (6, 6), (6, 8), (9, 8) }) game.Click(column, row);
+                string screen = game.Show();
+                for (int i = 0; i < 60 && !screen.Contains("REACHED"); i++) screen = game.Do("click ElementSendWaveButton", "wait 3000", "show");
+                Assert.Contains("yourWaveNo: YOU REACHED WAVE 7", screen);
+                Assert.Contains("unit HumanPlayer", screen);
+                Assert.DoesNotContain(Units(screen), u => u.Type != "HumanPlayer" && u.Type != "CpuPlayer" && u.Type != "MissileTurret" && u.Type != "LaserCannon");
+            }
+        }
+
+        [Fact]
+        public void EachMapsAmbienceRunsEveryFrame()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.Do("wait 300");
+                foreach (int n in new[] { 1, 5, 8, 10 })
+                {
+                    game.StartMap(n);
+                    game.Do("wait 200");
+                    object map = game.Get("_level._levelUC");
+                    object particle = n == 1 ? null : ((IEnumerable)Game.Get(map, "flakes.Children")).Cast<object>().First();
+                    Func<double> state = n == 1 ? () => (double)Game.Get(map, "ElementRiver1.X")
+                        : n == 8 ? () => (double)Game.Get(particle, "CanvasLeft")
+                        : () => (double)Game.Get(particle, "RenderTransform.ScaleX");
+                    double before = state();
+                    Assert.DoesNotContain("eval:", game.Do("wait 1000"));
+                    Assert.NotEqual(before, state());
+                    game.Do("click ElementGameMenuButton", "click quitGame", "wait 1000");
+                }
+            }
+        }
+    }
+}
