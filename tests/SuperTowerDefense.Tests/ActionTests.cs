@@ -166,24 +166,30 @@ namespace SuperTowerDefense.Tests
                 }
                 Assert.NotNull(hurt.Type);
                 int column = (int)hurt.X / 32 + 1, row = (int)hurt.Y / 32 + 1;
-                game.SetMoney(1000);
+                game.SetMoney(74);
                 string screen = game.Click(column, row) + game.Show();
-                Assert.Contains("button ElementRepairButton: Repair $75\n", screen);
+                Assert.Contains("button ElementUpgradeButton: Upgrade $112 (disabled)\nbutton ElementRepairButton: Repair $75 (disabled)\n", screen);
 
+                game.SetMoney(1000);
+                screen = game.Click(column, row) + game.Click(column, row) + game.Show();
+                Assert.Contains("button ElementUpgradeButton: Upgrade $112\nbutton ElementRepairButton: Repair $75\n", screen);
                 screen = game.Do("click ElementRepairButton", "show");
                 Assert.Contains("ElementCredits: $925", screen);
                 Assert.Contains("ElementViewHealth: 100/100", screen);
+                Assert.Contains("button ElementRepairButton: Repair $75 (disabled)", screen);
 
                 screen = game.Do("click ElementUpgradeButton", "show");
                 Assert.Contains("ElementCredits: $813", screen);
                 Assert.Contains("ElementViewHealth: 200/200\nElementViewLevelLabel: Level\nElementViewLevel: 2\n", screen);
+                game.SetMoney(10000);
+                screen = game.Do(Enumerable.Repeat("click ElementUpgradeButton", 10).Append("show").ToArray());
+                Assert.Contains("ElementViewLevel: 10\n", screen);
+                Assert.Contains("button ElementUpgradeButton: Upgrade $112 (disabled)", screen);
 
                 game.SetMoney(74);
-                screen = game.Click(column, row) + game.Click(column, row) + game.Show();
-                Assert.Contains("button ElementUpgradeButton: Upgrade $112 (disabled)\nbutton ElementRepairButton: Repair $75 (disabled)\n", screen);
-
                 screen = game.Do("click ElementSellButton", "show");
                 Assert.Contains("ElementCredits: $167", screen);
+                Assert.Null(Line(screen, "ElementUnitViewStats"));
                 Assert.DoesNotContain("unit MachineGun at " + hurt.X + "," + hurt.Y, screen);
                 Assert.Equal("Empty", Game.Get(Game.Call(game.Get("_level.PathFindingMap"), "Get", column, row), "Type").ToString());
             }
@@ -256,6 +262,12 @@ namespace SuperTowerDefense.Tests
                 Assert.Contains("dialog BonusPopup\nbonusPopupMessage: You scored more than 100,000 points, the new map 'Cornered' is now available to play!\n", screen);
                 Assert.Contains("button startGame: Start Game", game.Do("click BonusPopup/ok", "wait 1000", "show"));
 
+                game.StartMap(1);
+                game.Do("wait 500");
+                Game.Set(game.Page, "_level.LocalPlayer.Score", 200000);
+                Lose(game);
+                Assert.DoesNotContain("BonusPopup", game.Do("click gameoverButton", "click FinishPopup/ok", "show"));
+
                 game.StartMap(6);
                 Assert.Contains("ElementCredits: $1200", game.Do("wait 500", "show"));
 
@@ -300,6 +312,47 @@ namespace SuperTowerDefense.Tests
                 game.StartMap(1);
                 game.Do("wait 500");
                 Assert.Equal(2, File.ReadAllLines(plays).Length);
+            }
+        }
+
+        [Fact]
+        public void EnemiesRouteRoundATowerPlacedInTheirWay()
+        {
+            using (Game game = OnMap1())
+            {
+                string screen = game.Do("click ElementSendWaveButton", "wait 1500", "show");
+                Assert.Contains(LevelTests.Units(screen), u => u.Type == "Bike1" && u.X < 160 && u.Y == 192);
+                game.Do("down ElementBuildItemsPanel/0 5 5");
+                game.Click(9, 7);
+                bool passed = false;
+                for (int frame = 0; frame < 300; frame++)
+                {
+                    foreach (var unit in LevelTests.Units(game.Do("wait 34", "show")).Where(u => u.Type == "Bike1"))
+                    {
+                        Assert.False((int)(unit.X + 16) / 32 + 1 == 9 && (int)(unit.Y + 16) / 32 + 1 == 7, "an enemy walked through the tower");
+                        passed |= unit.X > 9 * 32;
+                    }
+                }
+                Assert.True(passed);
+            }
+        }
+
+        [Fact]
+        public void FinishedExplosionsAndBombsLeaveTheMap()
+        {
+            using (Game game = OnMap1())
+            {
+                game.SetMoney(5000);
+                game.Do("down ElementBuildItemsPanel/0 5 5");
+                foreach (var (column, row) in new[] { (4, 6), (6, 8), (8, 6) }) game.Click(column, row);
+                game.Do("down ElementBuildItemsPanel/9 5 5");
+                game.Click(10, 10);
+                game.Do("click ElementSendWaveButton", "wait 8000");
+                IEnumerable<object> Visible(string canvas, string type) => ((IEnumerable)game.Get("_level." + canvas + ".Children")).Cast<object>()
+                    .Where(e => e.GetType().Name == type && Game.Get(e, "Visibility").ToString() == "Visible");
+                Assert.NotEmpty(((IEnumerable)game.Get("_level._overlay.Children")).Cast<object>().Where(e => e.GetType().Name == "Explosion"));
+                Assert.DoesNotContain(Visible("_overlay", "Explosion"), e => Game.Get(e, "PlayState").ToString() == "Stopped");
+                Assert.Empty(Visible("_objects", "Bomb"));
             }
         }
     }

@@ -33,14 +33,16 @@ namespace SuperTowerDefense.Tests
                 game.Do("wait 300");
                 for (int n = 1; n <= 10; n++)
                 {
-                    int money = (int)XDocument.Load(Path.Combine(AppContext.BaseDirectory, "levels", n + ".xml")).Root.Attribute("StartMoney");
+                    XElement map = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "levels", n + ".xml")).Root;
+                    int money = (int)map.Attribute("StartMoney"), firstDelay = (int)map.Element("Wave").Attribute("Delay");
                     game.StartMap(n);
                     Assert.Contains("text: Loading, please wait...\nprogress: ", game.Show());
 
                     string screen = game.Do("wait 200", "show");
                     Assert.DoesNotContain("Loading", screen);
                     Assert.Contains("ElementCredits: $" + money + "\nElementScore: 00000000", screen);
-                    Assert.Matches(@"ElementWaveFutureCountdown: \d+\.\d\ds\nElementWaveNo: 0\n", screen);
+                    double countdown = double.Parse(Regex.Match(screen, @"ElementWaveFutureCountdown: (\d+\.\d\d)s\nElementWaveNo: 0\n").Groups[1].Value);
+                    Assert.InRange(countdown, firstDelay / 2 / 30.0 - 0.5, firstDelay / 2 / 30.0);
                     foreach (var item in Items) Assert.Contains("text: " + item.Name + (item.Cost > money ? " (opacity 0.5)" : "") + "\n", screen);
                     Assert.Equal(6, ((IEnumerable)game.Get("ElementWaveFuture.Children")).Cast<object>().Count());
 
@@ -64,7 +66,7 @@ namespace SuperTowerDefense.Tests
                 game.Start();
                 game.StartMap(1);
                 string screen = game.Do("wait 300", "click ElementSendWaveButton", "wait 100", "show");
-                Assert.Contains("ElementWaveNo: 1\n", screen);
+                Assert.Contains("ElementWaveNo: 1\nbutton ElementSendWaveButton: Send Wave (disabled)\n", screen);
                 Assert.Contains(Units(screen), u => u.Type == "Bike1" && u.X < -30 && u.Y == 192);
 
                 // Map 1 has a wall in column 12, rows 5 to 8, between the entrance (0,7) and the base.
