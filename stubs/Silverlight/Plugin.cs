@@ -253,7 +253,7 @@ namespace System.Windows.Input
 
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
 
-    public enum Key { Space = 9 }
+    public enum Key { Space }
 
     public static class FocusManager
     {
