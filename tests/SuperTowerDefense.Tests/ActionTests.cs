@@ -350,7 +350,7 @@ namespace SuperTowerDefense.Tests
                 game.Do("click ElementSendWaveButton", "wait 8000");
                 IEnumerable<object> Visible(string canvas, string type) => ((IEnumerable)game.Get("_level." + canvas + ".Children")).Cast<object>()
                     .Where(e => e.GetType().Name == type && Game.Get(e, "Visibility").ToString() == "Visible");
-                Assert.NotEmpty(((IEnumerable)game.Get("_level._overlay.Children")).Cast<object>().Where(e => e.GetType().Name == "Explosion"));
+                Assert.Contains(((IEnumerable)game.Get("_level._overlay.Children")).Cast<object>(), e => e.GetType().Name == "Explosion");
                 Assert.DoesNotContain(Visible("_overlay", "Explosion"), e => Game.Get(e, "PlayState").ToString() == "Stopped");
                 Assert.Empty(Visible("_objects", "Bomb"));
             }
