@@ -9,5 +9,6 @@ dotnet build SuperTowerDefense.sln -v quiet -nologo >&2
 dotnet stubs/Site/bin/Debug/net10.0/Site.dll --url "$SITE_URL" ${SITE_DATA:+--data "$SITE_DATA"} < /dev/null >&2 &
 site=$!
 trap 'kill $site 2>/dev/null' EXIT
-until curl -s -o /dev/null "$SITE_URL"; do sleep 0.2; done
+address="${SITE_URL#*://}"; address="${address%%/*}"
+until (echo > "/dev/tcp/${address%:*}/${address##*:}") 2>/dev/null; do sleep 0.2; done
 dotnet stubs/Host/bin/Debug/net10.0/Host.dll --site "$SITE_URL" ${STORAGE:+--storage "$STORAGE"} "$@"
