@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,11 +23,6 @@ namespace SuperTowerDefense.Tests
             string screen = "";
             for (int second = 0; second < 300 && !screen.Contains("YOU REACHED WAVE"); second++) screen = game.Do("click ElementSendWaveButton", "wait 1000", "show");
             return screen;
-        }
-
-        private static IEnumerable<object> Towers(Game game)
-        {
-            return ((IEnumerable)game.Get("_level._units")).Cast<object>();
         }
 
         private static string Line(string screen, string start)
@@ -89,7 +83,7 @@ namespace SuperTowerDefense.Tests
                     {
                         screen = game.Do("click ElementSendWaveButton", "wait 1000", "show");
                         Assert.DoesNotContain(LevelTests.Units(screen), u => u.Type != names[item] && cells.Contains(((int)(u.X + 16) / 32 + 1, (int)(u.Y + 16) / 32 + 1)));
-                        kills = Towers(game).Sum(t => (int)Game.Get(t, "Kills"));
+                        kills = Game.Items(game.Page, "_level._units").Sum(t => (int)Game.Get(t, "Kills"));
                         Assert.True(kills == 0 || !air || int.Parse(Line(screen, "ElementWaveNo").Substring(15)) >= 4, names[item] + " killed before the first air wave");
                     }
                     Assert.True(kills > 0, names[item] + " killed nothing");
@@ -116,7 +110,7 @@ namespace SuperTowerDefense.Tests
 
                 Assert.Contains("ElementCredits: $1500", Drop(10));
                 game.Do("wait 200");
-                object slowed = ((IEnumerable)game.Get("_level._enemyUnits")).Cast<object>().First(u => (int)Game.Get(u, "EmpTicks") > 0);
+                object slowed = Game.Items(game.Page, "_level._enemyUnits").First(u => (int)Game.Get(u, "EmpTicks") > 0);
                 Assert.Equal(0.25, Game.Get(slowed, "SpeedMod"));
 
                 int Score() => int.Parse(Line(game.Show(), "ElementScore").Substring(14));
@@ -348,9 +342,9 @@ namespace SuperTowerDefense.Tests
                 game.Do("down ElementBuildItemsPanel/9 5 5");
                 game.Click(10, 10);
                 game.Do("click ElementSendWaveButton", "wait 8000");
-                IEnumerable<object> Visible(string canvas, string type) => ((IEnumerable)game.Get("_level." + canvas + ".Children")).Cast<object>()
+                IEnumerable<object> Visible(string canvas, string type) => Game.Items(game.Page, "_level." + canvas + ".Children")
                     .Where(e => e.GetType().Name == type && Game.Get(e, "Visibility").ToString() == "Visible");
-                Assert.Contains(((IEnumerable)game.Get("_level._overlay.Children")).Cast<object>(), e => e.GetType().Name == "Explosion");
+                Assert.Contains(Game.Items(game.Page, "_level._overlay.Children"), e => e.GetType().Name == "Explosion");
                 Assert.DoesNotContain(Visible("_overlay", "Explosion"), e => Game.Get(e, "PlayState").ToString() == "Stopped");
                 Assert.Empty(Visible("_objects", "Bomb"));
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -44,7 +43,7 @@ namespace SuperTowerDefense.Tests
                     double countdown = double.Parse(Regex.Match(screen, @"ElementWaveFutureCountdown: (\d+\.\d\d)s\nElementWaveNo: 0\n").Groups[1].Value);
                     Assert.InRange(countdown, firstDelay / 2 / 30.0 - 0.5, firstDelay / 2 / 30.0);
                     foreach (var item in Items) Assert.Contains("text: " + item.Name + (item.Cost > money ? " (opacity 0.5)" : "") + "\n", screen);
-                    Assert.Equal(6, ((IEnumerable)game.Get("ElementWaveFuture.Children")).Cast<object>().Count());
+                    Assert.Equal(6, Game.Items(game.Page, "ElementWaveFuture.Children").Count());
 
                     var home = Units(screen).Single(u => u.Type == "HumanPlayer");
                     Assert.Contains("helpBubbleText: Welcome Commander, this is your base.", screen);
@@ -72,7 +71,7 @@ namespace SuperTowerDefense.Tests
                 // Map 1 has a wall in column 12, rows 5 to 8, between the entrance (0,7) and the base.
                 bool InWall(double x, double y) => x + 16 >= 352 && x + 16 < 384 && y + 16 >= 128 && y + 16 < 256;
                 List<(double X, double Y)> glider = new List<(double, double)>();
-                object firstIcon = ((IEnumerable)game.Get("ElementWaveFuture.Children")).Cast<object>().ElementAt(1);
+                object firstIcon = Game.Items(game.Page, "ElementWaveFuture.Children").ElementAt(1);
                 Assert.Equal(0.0, Game.Get(firstIcon, "CanvasLeft"));
                 for (int frame = 0; frame < 3000 && !screen.Contains("REACHED"); frame++)
                 {
@@ -147,7 +146,7 @@ namespace SuperTowerDefense.Tests
                     game.StartMap(n);
                     game.Do("wait 200");
                     object map = game.Get("_level._levelUC");
-                    object particle = n == 1 ? null : ((IEnumerable)Game.Get(map, "flakes.Children")).Cast<object>().First();
+                    object particle = n == 1 ? null : Game.Items(map, "flakes.Children").First();
                     Func<double> state = n == 1 ? () => (double)Game.Get(map, "ElementRiver1.X")
                         : n == 8 ? () => (double)Game.Get(particle, "CanvasLeft")
                         : () => (double)Game.Get(particle, "RenderTransform.ScaleX");
