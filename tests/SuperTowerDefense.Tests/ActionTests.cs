@@ -7,7 +7,7 @@ namespace SuperTowerDefense.Tests
 {
     public class ActionTests
     {
-        /// <summary>Map 1 started and loaded: $1000, base at cells 17-18 x 6-7, enemies enter at cell (0,7).</summary>
+        /// <summary>Map 1 started and loaded: $2000, base at cells 17-18 x 6-7, enemies enter at cell (0,7).</summary>
         private static Game OnMap1(params string[] initParams)
         {
             Game game = new Game();
@@ -217,7 +217,7 @@ namespace SuperTowerDefense.Tests
                 Assert.DoesNotContain("GameRoot", screen);
                 game.StartMap(1);
                 screen = game.Do("wait 500", "show");
-                Assert.Contains("ElementCredits: $1000\nElementScore: 00000000", screen);
+                Assert.Contains("ElementCredits: $2000\nElementScore: 00000000", screen);
                 Assert.Contains("ElementWaveNo: 0\n", screen);
                 Assert.DoesNotContain(LevelTests.Units(screen), u => u.Type == "Bike1");
             }

@@ -44,6 +44,7 @@ namespace SuperTowerDefense.Tests
                     Assert.InRange(countdown, firstDelay / 2 / 30.0 - 0.5, firstDelay / 2 / 30.0);
                     foreach (var item in Items) Assert.Contains("text: " + item.Name + (item.Cost > money ? " (opacity 0.5)" : "") + "\n", screen);
                     Assert.Equal(6, Game.Items(game.Page, "ElementWaveFuture.Children").Count());
+                    Assert.Equal(500, Game.Items(game.Get("_level.LocalEnemy"), "Waves").Count());
 
                     var home = Units(screen).Single(u => u.Type == "HumanPlayer");
                     Assert.Contains("helpBubbleText: Welcome Commander, this is your base.", screen);
@@ -114,23 +115,31 @@ namespace SuperTowerDefense.Tests
         }
 
         [Fact]
-        public void KillingTheLastWavesLastEnemyEndsTheGame()
+        public void KillingTheLastWavesLastEnemyWinsTheGame()
         {
             using (Game game = new Game())
             {
                 game.Start();
                 game.StartMap(1);
                 game.Do("wait 300");
-                game.SetMoney(100000);
-                game.Do("down ElementBuildItemsPanel/2 5 5");
-                foreach (var (column, row) in new[] { (8, 5), (8, 9), (11, 4), (11, 9), (14, 5), (14, 8), (4, 5) }) game.Click(column, row);
-                game.Do("down ElementBuildItemsPanel/4 5 5");
-                foreach (var (column, row) in new[] { (6, 6), (6, 8), (9, 8) }) game.Click(column, row);
-                string screen = game.Show();
-                for (int i = 0; i < 60 && !screen.Contains("REACHED"); i++) screen = game.Do("click ElementSendWaveButton", "wait 3000", "show");
-                Assert.Contains("yourWaveNo: YOU REACHED WAVE 7", screen);
+                // Setup: the CPU player moves on to the last unit of the last of its 100 + 8 x 50 waves.
+                object cpu = game.Get("_level.LocalEnemy");
+                List<object> waves = Game.Items(cpu, "Waves").ToList();
+                Assert.Equal(500, waves.Count);
+                Game.Set(cpu, "WaveNo", 499);
+                Game.Set(cpu, "UnitNo", Game.Items(waves[499], "Units").Count() - 1);
+
+                string screen = game.Do("click ElementSendWaveButton", "wait 100", "show");
+                var bike = Units(screen).Single(u => u.Type == "Bike1");
+                Assert.Equal(9, bike.Hp);
+                string at = " " + (bike.X + 16) + " " + (bike.Y + 16);
+                game.Do("down ElementBuildItemsPanel/11 5 5", "move GameRoot" + at, "down GameRoot" + at, "wait 1000");
+                screen = game.Show();
+                Assert.DoesNotContain(Units(screen), u => u.Type == "Bike1");
+                Assert.InRange(int.Parse(Regex.Match(screen, @"ElementScore: (\d+)").Groups[1].Value), 900, 1000);
+                screen = game.Do("wait 5000", "show");
+                Assert.Contains("yourWaveNo: CONGRATULATIONS LEVEL 500!!!\nyourWaveNo2: YOU COMPLETED SUPER TOWER DEFENSE 2!!!\n", screen);
                 Assert.Contains("unit HumanPlayer", screen);
-                Assert.DoesNotContain(Units(screen), u => u.Type != "HumanPlayer" && u.Type != "CpuPlayer" && u.Type != "MissileTurret" && u.Type != "LaserCannon");
             }
         }
 
