@@ -104,8 +104,7 @@ namespace SuperTowerDefense.Tests
                 string Drop(int item)
                 {
                     var bike = LevelTests.Units(game.Show()).First(u => u.Type == "Bike1");
-                    string at = " " + (bike.X + 16) + " " + (bike.Y + 16);
-                    return game.Do("down ElementBuildItemsPanel/" + item + " 5 5", "move GameRoot" + at, "down GameRoot" + at, "show");
+                    return game.Drop(item, bike.X + 16, bike.Y + 16) + game.Show();
                 }
 
                 Assert.Contains("ElementCredits: $1500", Drop(10));

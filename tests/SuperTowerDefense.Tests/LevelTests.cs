@@ -132,9 +132,8 @@ namespace SuperTowerDefense.Tests
                 string screen = game.Do("click ElementSendWaveButton", "wait 100", "show");
                 var bike = Units(screen).Single(u => u.Type == "Bike1");
                 Assert.Equal(9, bike.Hp);
-                string at = " " + (bike.X + 16) + " " + (bike.Y + 16);
-                game.Do("down ElementBuildItemsPanel/11 5 5", "move GameRoot" + at, "down GameRoot" + at, "wait 1000");
-                screen = game.Show();
+                game.Drop(11, bike.X + 16, bike.Y + 16);
+                screen = game.Do("wait 1000", "show");
                 Assert.DoesNotContain(Units(screen), u => u.Type == "Bike1");
                 Assert.InRange(int.Parse(Regex.Match(screen, @"ElementScore: (\d+)").Groups[1].Value), 900, 1000);
                 screen = game.Do("wait 5000", "show");
