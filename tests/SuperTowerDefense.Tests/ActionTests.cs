@@ -262,7 +262,7 @@ namespace SuperTowerDefense.Tests
                 Assert.DoesNotContain("BonusPopup", game.Do("click gameoverButton", "click FinishPopup/ok", "show"));
 
                 game.StartMap(6);
-                Assert.Contains("ElementCredits: $1200", game.Do("wait 500", "show"));
+                Assert.Contains("ElementCredits: $2500", game.Do("wait 500", "show"));
 
                 game.Start();
                 screen = game.Do("wait 300", "click startGame", "show");
