@@ -815,6 +815,11 @@ namespace SuperTowerDefense.Components
                 }
             }
 
+            foreach (GameUnit child in unit.ChildUnits)
+            {
+                DeconfigureUnitEvents(child);
+            }
+
             unit.Dispose();
 
             DeconfigureUnitEvents(unit);
@@ -1199,6 +1204,11 @@ namespace SuperTowerDefense.Components
                 }
 
                 UpdatePanel(_localPlayer, EventArgs.Empty);
+            }
+
+            foreach (GameUnit child in unit.ChildUnits)
+            {
+                DeconfigureUnitEvents(child);
             }
 
             unit.Dispose();

@@ -189,6 +189,32 @@ namespace SuperTowerDefense.Tests
         }
 
         [Fact]
+        public void SellingTowersWhoseRocketsAreInFlightLetsTheGameGoOn()
+        {
+            using (Game game = OnMap1())
+            {
+                game.SetMoney(100000);
+                (int Column, int Row)[] cells = { (4, 6), (6, 8), (8, 6), (10, 8) };
+                string printed = game.Do("click ElementSendWaveButton");
+                int sold = 0;
+                for (int step = 0; sold < 20 && step < 600; step++)
+                {
+                    game.Do("down ElementBuildItemsPanel/2 5 5");
+                    foreach (var (column, row) in cells) printed += game.Click(column, row);
+                    printed += game.Do("down ElementBuildItemsPanel/2 5 5", "click ElementSendWaveButton", "wait 100");
+                    object tower = Game.Items(game.Page, "_level._objects.Children")
+                        .Where(e => e.GetType().Name == "Rocket" && Game.Get(e, "Owner") != null).Select(e => Game.Get(e, "Owner.Owner")).FirstOrDefault(t => t != null);
+                    if (tower == null) continue;
+                    printed += game.Click((int)(double)Game.Get(tower, "x") / 32 + 1, (int)(double)Game.Get(tower, "y") / 32 + 1) + game.Do("click ElementSellButton");
+                    sold++;
+                }
+                Assert.DoesNotContain("throw", printed + game.Do("wait 1000"));
+                Assert.Equal(20, sold);
+                Assert.NotEqual(LevelTests.Units(game.Show()), LevelTests.Units(game.Do("wait 500", "show")));
+            }
+        }
+
+        [Fact]
         public void TheMenuPausesContinuesShowsHelpAndQuitsToTheTitle()
         {
             using (Game game = OnMap1())
