@@ -524,12 +524,13 @@ namespace SuperTowerDefense.Components
                     _targetAngle = Rotation;
                     Direction = GetDirection(new Point(0, -1));
                 }
+
+                FirstPath = false;
             }
 
             if (_path.Count > 1) _path.RemoveAt(0);
 
             MoveToNewTarget();
-            FirstPath = false;
         }
 
         public void MoveToNewTarget()

@@ -356,6 +356,40 @@ namespace SuperTowerDefense.Tests
             }
         }
 
+        private class TowerAttackAlways : System.Random
+        {
+            public override int Next(int maxValue)
+            {
+                return 0;
+            }
+        }
+
+        [Fact]
+        public void AUnitWhoseFirstSearchFindsNoRouteLeavesItsEntranceLater()
+        {
+            using (Game game = new Game())
+            {
+                game.Start();
+                game.StartMap(5);
+                game.Do("wait 500");
+                game.Page.GetType().Assembly.GetType("SuperTowerDefense.Components.Common").GetProperty("Random").SetValue(null, new TowerAttackAlways());
+                game.SetMoney(10000);
+                game.Do("down ElementBuildItemsPanel/0 5 5");
+                for (int column = 1; column <= 10; column++) game.Click(column, 1);
+                // Wave 3 comes from (14,14) only. Its first unit takes the route to the base, which leaves (14,13) ignored for a while.
+                object Deployed(int unitNo) => Game.Items(game.Page, "_level._enemyUnits").FirstOrDefault(u => (int)Game.Get(u, "WaveNo") == 2 && (int)Game.Get(u, "UnitNo") == unitNo);
+                for (int step = 0; Deployed(0) == null && step < 600; step++) game.Do("click ElementSendWaveButton", "wait 100");
+                game.Click(11, 1);
+                // With 11 towers the second unit goes for a tower, and its search from (14,14) finds nothing; its route later starts north.
+                for (int step = 0; Deployed(1) == null && step < 100; step++) game.Do("wait 100");
+                object unit = Deployed(1);
+                Assert.Equal((416.0, 416.0), ((double)Game.Get(unit, "x"), (double)Game.Get(unit, "y")));
+                Assert.Empty(Game.Items(unit, "Path"));
+                game.Do("wait 8000");
+                Assert.NotEqual((416.0, 416.0), ((double)Game.Get(unit, "x"), (double)Game.Get(unit, "y")));
+            }
+        }
+
         [Fact]
         public void FinishedExplosionsAndBombsLeaveTheMap()
         {
