@@ -205,7 +205,7 @@ namespace SuperTowerDefense.Tests
                     object tower = Game.Items(game.Page, "_level._objects.Children")
                         .Where(e => e.GetType().Name == "Rocket" && Game.Get(e, "Owner") != null).Select(e => Game.Get(e, "Owner.Owner")).FirstOrDefault(t => t != null);
                     if (tower == null) continue;
-                    printed += game.Click((int)(double)Game.Get(tower, "x") / 32 + 1, (int)(double)Game.Get(tower, "y") / 32 + 1) + game.Do("click ElementSellButton");
+                    printed += game.Click((int)Game.Get(tower, "GridX"), (int)Game.Get(tower, "GridY")) + game.Do("click ElementSellButton");
                     sold++;
                 }
                 Assert.DoesNotContain("throw", printed + game.Do("wait 1000"));
