@@ -50,10 +50,12 @@ namespace SuperTowerDefense
         /// </summary>
         public void Build(List<Highscore> scores)
         {
-            // Child elements are cleared here but row and column definitions are not, so calling
-            // Build again adds more of them to Header and Items.
             Header.Children.Clear();
             Items.Children.Clear();
+            Header.RowDefinitions.Clear();
+            Header.ColumnDefinitions.Clear();
+            Items.RowDefinitions.Clear();
+            Items.ColumnDefinitions.Clear();
             _storyboards.Clear();
             _currentCell = 0;
             AddHeader();

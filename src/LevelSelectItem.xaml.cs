@@ -15,13 +15,14 @@ namespace SuperTowerDefense
 
         /// <summary>
         /// Unlocked levels show their thumbnail and locked ones show a blank with a question mark.
-        /// The control is meant to be set only once, since nothing is hidden again.
         /// </summary>
         public void Set(int levelNo, bool isAvailable)
         {
             if (isAvailable)
             {
                 image.Visibility = Visibility.Visible;
+                blank.Visibility = Visibility.Collapsed;
+                question.Visibility = Visibility.Collapsed;
 
                 image.Source = new BitmapImage(new Uri("../images/thumb"+levelNo+".jpg", UriKind.Relative));
             }

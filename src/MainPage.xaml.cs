@@ -364,6 +364,7 @@ namespace SuperTowerDefense
             Common.PlayClickSound();
 
             startGameDialog.GetButton("ok").IsEnabled = true;
+            UpdateLevelSelectAvailability();
             InitPreviewMap();
             startGameDialog.ShowAsModal();
         }
@@ -1176,7 +1177,7 @@ namespace SuperTowerDefense
 
         private void startGameDialog_Closed(object sender, DialogEventArgs e)
         {
-            if (startGameDialog.Result == DialogButtons.Ok)
+            if (startGameDialog.Result == DialogButtons.Ok && Common.IsLevelAvailable(_selectedMap + 1))
             {
                 Common.PlayClickSound();
                 _currentLevelNumber = _selectedMap + 1;
@@ -1346,6 +1347,8 @@ namespace SuperTowerDefense
                 _level.NewWave -= new EventHandler(_level_NewWave);
                 _level.Loaded -= new EventHandler(_level_Loaded);
                 _level.LoadingProgressChange -= new EventHandler(_level_LoadingProgressChange);
+                this.KeyDown -= _level.MainPage_KeyDown;
+                this.KeyUp -= _level.MainPage_KeyUp;
                 _level.Cleanup();
                 _level = null;
             }

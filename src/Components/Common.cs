@@ -140,8 +140,8 @@ namespace SuperTowerDefense.Components
 
         /// <summary>
         /// Octile-style grid cost with straight steps weighted 10 and diagonal 14, kept in integers
-        /// for path scoring. Note that the shorter axis is charged 14 on top of the full longer
-        /// axis, so (3,1) scores 44.
+        /// for path scoring: the shorter axis is charged 14 and the rest of the longer axis 10, so
+        /// (3,1) scores 34.
         /// </summary>
         public static int GetDistanceValue(int x1, int y1, int x2, int y2)
         {
@@ -155,9 +155,9 @@ namespace SuperTowerDefense.Components
                 yDistance = -yDistance;
 
             if (xDistance >= yDistance)
-                return (xDistance * 10) + (yDistance * 14);
+                return ((xDistance - yDistance) * 10) + (yDistance * 14);
             else
-                return (yDistance * 10) + (xDistance * 14);
+                return ((yDistance - xDistance) * 10) + (xDistance * 14);
         }
 
         /// <summary>

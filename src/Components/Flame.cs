@@ -41,6 +41,8 @@ namespace SuperTowerDefense.Components
             ScaleTransform.ScaleY = 0.1;
             DestroyOnImpact = false;
             _fadeOut = 1.0;
+            _moveOnly = false;
+            _lastTarget = null;
         }
 
         public override void Update()

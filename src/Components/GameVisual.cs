@@ -278,7 +278,8 @@ namespace SuperTowerDefense.Components
 					{
 						Source = new BitmapImage(new Uri(ShadowImage, UriKind.Relative)),
 						Stretch = Stretch.None,
-						Opacity = opacity
+						Opacity = opacity,
+						RenderTransformOrigin = new Point(0.5, 0.5)
 					};
 					
 					Canvas.SetLeft(_shadow, 2);
@@ -523,6 +524,14 @@ namespace SuperTowerDefense.Components
 				return true;
 			}
 			
+			// Two boxes that cross, each spanning the other on one axis, have no corner inside
+			// the other.
+			if ((b.Left >= a.Left && b.Left < a.Right && a.Top >= b.Top && a.Top < b.Bottom) ||
+			    (a.Left >= b.Left && a.Left < b.Right && b.Top >= a.Top && b.Top < a.Bottom))
+			{
+				return true;
+			}
+			
 			return false;
 		}
 		
@@ -560,7 +569,7 @@ namespace SuperTowerDefense.Components
 			for (int j = startPointIndex; j < startPointIndex + length; j++)
 			{
 				p = _transformedPoints[j];
-				if ((p.X + x >= pos.X && p.X + x < pos.X + size.Width) && (p.Y + y >= pos.Y && p.Y + y < pos.Y + size.Height))
+				if ((p.X >= pos.X && p.X < pos.X + size.Width) && (p.Y >= pos.Y && p.Y < pos.Y + size.Height))
 				{
 					// The index is relative to startPointIndex, and the last point hit wins.
 					index = i;

@@ -60,8 +60,8 @@ namespace SuperTowerDefense.Components
             this.Children.Add(_overlay);
             this.Width = 24;
             this.Height = 6;
-            this.Value = 0;
             this.MaxValue = 1;
+            this.Value = 0;
         }
         public void Dispose()
         {

@@ -854,6 +854,7 @@ namespace SuperTowerDefense.Components
             {
                 Player player = (Player)unit;
                 player.DeployUnit -= new EventHandler(player_DeployUnit);
+                player.NewWave -= new EventHandler(player_NewWave);
             }
         }
 

@@ -346,7 +346,7 @@ namespace SuperTowerDefense.Components
         /// Creates a projecton matrix.
         /// </summary>
         /// <param name="fov">Field of view in radians.</param>
-        /// <param name="aspect">View plane aspect.</param>
+        /// <param name="aspect">View plane aspect, width over height.</param>
         /// <param name="nearPlane">Near plane of view frustom.</param>
         /// <param name="farPlane">Far plane of view frustom.</param>
         /// <returns>The specified projection matrix.</returns>
@@ -354,7 +354,7 @@ namespace SuperTowerDefense.Components
         {
             // cos/sin of half the fov is the cotangent; fov must be above 0 and below pi,
             // otherwise the sine is zero or the factor turns negative.
-            double sy = aspect * (Math.Cos(fov / 2.0) / Math.Sin(fov / 2.0));
+            double sy = (Math.Cos(fov / 2.0) / Math.Sin(fov / 2.0)) / aspect;
             double sx = 1.0 * (Math.Cos(fov / 2.0) / Math.Sin(fov / 2.0));
             // farPlane must differ from nearPlane or Q divides by zero. With near 1 and far 100, Q
             // is about 1.0101 and OffsetZ about -1.0101, so depth maps to 0 at the near plane and

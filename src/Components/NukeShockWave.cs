@@ -24,10 +24,8 @@ namespace SuperTowerDefense.Components
         public override void Recycle()
         {
             base.Recycle();
-            // Recycling resets the scale to 3, not the 3.5 set in the constructor, so reused waves
-            // are drawn smaller.
-            this.ScaleTransform.ScaleX = 3;
-            this.ScaleTransform.ScaleY = 3;
+            this.ScaleTransform.ScaleX = 3.5;
+            this.ScaleTransform.ScaleY = 3.5;
             this.Opacity = _defaultOpacity;
             this.HitTestScaleMod = 1.1;
         }

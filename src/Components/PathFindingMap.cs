@@ -353,10 +353,10 @@ namespace SuperTowerDefense.Components
                         break;
                 }
 
-                // r.Next(max << 1) gives 0 to 2*max-1, so for Close (min 2, max 5) cx falls in 3
-                // to 12. The offsets are absolute grid positions, not relative to x and y.
-                cx = min + (max - r.Next(max << 1));
-                cy = min + (max - r.Next(max << 1));
+                // r.Next(max << 1) gives 0 to 2*max-1, so for Close (min 2, max 5) cx falls in
+                // x-2 to x+7.
+                cx = x + min + (max - r.Next(max << 1));
+                cy = y + min + (max - r.Next(max << 1));
 
                 hdist_x = cx - homeX;
                 hdist_y = cy - homeY;

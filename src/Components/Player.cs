@@ -82,10 +82,10 @@ namespace SuperTowerDefense.Components
             {
                 if (UnitNo < Waves[WaveNo].Units.Count)
                 {
-                    if (_ticksTillNextDeploy > 0)
+                    if (_ticksTillNextDeploy >= 0)
                     {
                         _ticksTillNextDeploy--;
-                        if (_ticksTillNextDeploy == 0)
+                        if (_ticksTillNextDeploy <= 0)
                         {
                             // Throws if nothing is subscribed to DeployUnit. UnitNo is only
                             // advanced after the handler has run, so the handler still sees the
@@ -94,9 +94,8 @@ namespace SuperTowerDefense.Components
                             UnitNo++;
                             if (UnitNo < Waves[WaveNo].Units.Count)
                             {
-                                // The delay for each following unit is always taken from the
-                                // wave's first unit.
-                                _ticksTillNextDeploy = Waves[WaveNo].Units[0].Delay;
+                                // Each following unit waits for its own delay.
+                                _ticksTillNextDeploy = Waves[WaveNo].Units[UnitNo].Delay;
                             }
                         }
                     }
@@ -109,9 +108,8 @@ namespace SuperTowerDefense.Components
 
                     if (WaveNo < Waves.Count)
                     {
-                        // Both counters start from the new wave's delay. If a delay is 0, the
-                        // deploy branch never fires, because it only runs while the count is above
-                        // zero.
+                        // Both counters start from the new wave's delay. A delay of 0 deploys on
+                        // the next tick, as a delay of 1 does.
                         _ticksTillNextDeploy = Waves[WaveNo].Delay;
                         _ticksTillNextWave = Waves[WaveNo].Delay;
                     }

@@ -227,9 +227,9 @@ namespace SuperTowerDefense.Components
                         // Premultiplied "over": result = src + dst*(255-srcA)/255 for each
                         // channel.
                         dpixel = (spixela + blend(dpixela, 255 - spixela)) << 0x18
-                            | (blend(spixelr, spixela) + blend(dpixelr, 255 - spixela)) << 0x10
-                                | (blend(spixelg, spixela) + blend(dpixelg, 255 - spixela)) << 0x8
-                                    | (blend(spixelb, spixela) + blend(dpixelb, (255 - spixela)));
+                            | (spixelr + blend(dpixelr, 255 - spixela)) << 0x10
+                                | (spixelg + blend(dpixelg, 255 - spixela)) << 0x8
+                                    | (spixelb + blend(dpixelb, (255 - spixela)));
                     }
                     else if (blendMode == BlendMode.Additive)
                     {

@@ -121,6 +121,12 @@ namespace SuperTowerDefense.Tests
                 Assert.Contains("ElementCredits: $" + (credits - 1000), Drop(11));
                 game.Do("wait 1000");
                 Assert.True(Score() > score);
+
+                game.SetMoney(1000);
+                // The nuke stays picked, so a second click drops another; its shock wave is the first one reused.
+                game.Do("move GameRoot 100 200", "down GameRoot 100 200");
+                object wave = Game.Items(game.Page, "_level._objects.Children").Single(b => b.GetType().Name == "NukeShockWave");
+                Assert.Equal(3.5, Game.Get(wave, "ScaleTransform.ScaleX"));
             }
         }
 
@@ -240,6 +246,7 @@ namespace SuperTowerDefense.Tests
                 Assert.Contains("button startGame: Start Game", screen);
                 Assert.Contains("ElementFrontMusic: playing", screen);
                 Assert.DoesNotContain("GameRoot", screen);
+                Assert.Equal("", game.Do("key down Space", "key up Space"));
                 game.StartMap(1);
                 screen = game.Do("wait 500", "show");
                 Assert.Contains("ElementCredits: $2000\nElementScore: 00000000", screen);

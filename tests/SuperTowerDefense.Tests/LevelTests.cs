@@ -29,6 +29,7 @@ namespace SuperTowerDefense.Tests
             using (Game game = new Game())
             {
                 game.Start();
+                game.UnlockBonusMaps();
                 game.Do("wait 300");
                 for (int n = 1; n <= 10; n++)
                 {
@@ -65,9 +66,12 @@ namespace SuperTowerDefense.Tests
             {
                 game.Start();
                 game.StartMap(1);
+                // The second unit of the first wave follows after its own delay of 2 ticks, not the first unit's 30.
+                Game.Set(Game.Items(Game.Items(game.Page, "_level._localEnemy.Waves").First(), "Units").ElementAt(1), "Delay", 2);
                 string screen = game.Do("wait 300", "click ElementSendWaveButton", "wait 100", "show");
                 Assert.Contains("ElementWaveNo: 1\nbutton ElementSendWaveButton: Send Wave (disabled)\n", screen);
                 Assert.Contains(Units(screen), u => u.Type == "Bike1" && u.X < -30 && u.Y == 192);
+                Assert.Equal(2, Units(game.Do("wait 100", "show")).Count(u => u.Type == "Bike1"));
 
                 // Map 1 has a wall in column 12, rows 5 to 8, between the entrance (0,7) and the base.
                 bool InWall(double x, double y) => x + 16 >= 352 && x + 16 < 384 && y + 16 >= 128 && y + 16 < 256;
@@ -148,6 +152,7 @@ namespace SuperTowerDefense.Tests
             using (Game game = new Game())
             {
                 game.Start();
+                game.UnlockBonusMaps();
                 game.Do("wait 300");
                 foreach (int n in new[] { 1, 5, 8, 10 })
                 {

@@ -75,6 +75,10 @@ namespace SuperTowerDefense.Tests
 
                 Assert.Contains("MapPreviewRight fill #FFFFFF00", game.Do("enter MapPreviewRight", "show"));
                 Assert.Contains("MapPreviewRight fill #FFFFFFFF", game.Do("leave MapPreviewRight", "show"));
+
+                string screen = game.Do("down MapPreviewRight 5 5", "wait 400", "click startGameDialog/ok", "wait 1000", "show");
+                Assert.Contains("button startGame: Start Game", screen);
+                Assert.DoesNotContain("unit HumanPlayer", screen);
             }
         }
 
