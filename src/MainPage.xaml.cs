@@ -364,7 +364,6 @@ namespace SuperTowerDefense
             Common.PlayClickSound();
 
             startGameDialog.GetButton("ok").IsEnabled = true;
-            UpdateLevelSelectAvailability();
             InitPreviewMap();
             startGameDialog.ShowAsModal();
         }
@@ -1510,6 +1509,7 @@ namespace SuperTowerDefense
 
         private void BonusPopup_Closed(object sender, DialogEventArgs e)
         {
+            UpdateLevelSelectAvailability();
             highscoreSubmitButton_Click(sender, null);
         }
 
